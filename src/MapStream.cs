@@ -5,7 +5,6 @@ using System.IO;
 using System.Reflection;
 using H2.DataTypes;
 using H2.Sections;
-using H2.TagStructures;
 using Enum = H2.DataTypes.Enum;
 
 namespace H2 
@@ -1593,7 +1592,7 @@ namespace H2
         {
             char[] b = value.ToCharArray();
             Array.Reverse(b);
-            Write(value);
+            Write(b);
         }
 
         public void WriteReverseString(string value, bool RetainCurrentPosition) 

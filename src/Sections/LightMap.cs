@@ -36,15 +36,15 @@ namespace H2.Sections
         {
             // The ID is stored 20 bytes into this lightmap's Sbsp info record; every read and
             // write goes straight to the map stream.
-            get { return Map.ReadInt32At(Map.Sbsp.SbspInfoCache[SbspInfoIndex].StartOffset + 20); }
-            set { Map.WriteAt(Map.Sbsp.SbspInfoCache[SbspInfoIndex].StartOffset + 20, value); }
+            get { return Map.ReadInt32At(Map.Sbsp.SbspInfoCache[SbspInfoIndex].StartOffset + 20, true); }
+            set { Map.WriteAt(Map.Sbsp.SbspInfoCache[SbspInfoIndex].StartOffset + 20, value, true); }
         }
         /// <summary>
         /// Gets the TagPath
         /// </summary>
         public string TagPath
         {
-            get { return Map.Tags.GetTagPath(ID); }
+            get { return Map.Tags.GetTagPath(ID, Tags.SearchType.ID); }
         }
         /// <summary>
         /// Gets the meta offset
@@ -53,8 +53,8 @@ namespace H2.Sections
         {
             // The stored value is a pointer, so the record's magic is subtracted to turn it into a
             // file offset.
-            get { return Map.ReadInt32At(Map.Sbsp.SbspInfoCache[SbspInfoIndex].MetaOffset + 8) - Map.Sbsp.SbspInfoCache[SbspInfoIndex].Magic; }
-            set { Map.WriteAt(Map.Sbsp.SbspInfoCache[SbspInfoIndex].StartOffset + 24, value + Map.Sbsp.SbspInfoCache[SbspInfoIndex].Magic); }
+            get { return Map.ReadInt32At(Map.Sbsp.SbspInfoCache[SbspInfoIndex].MetaOffset + 8, true) - Map.Sbsp.SbspInfoCache[SbspInfoIndex].Magic; }
+            set { Map.WriteAt(Map.Sbsp.SbspInfoCache[SbspInfoIndex].StartOffset + 24, value + Map.Sbsp.SbspInfoCache[SbspInfoIndex].Magic, true); }
         }
         /// <summary>
         /// Gets the meta size of the lightmap

@@ -1,4 +1,3 @@
-using BlamLib.Managers;
 using H2.DataTypes;
 
 namespace H2.Sections

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BlamLib.Managers;
-using TagStructures;
 
 namespace H2.Sections
 {
@@ -74,7 +72,7 @@ namespace H2.Sections
 
             for (int i = 0; i < TagCount; i++)
             {
-                ClassCache.Add(Map.ReadReverseString(4));
+                ClassCache.Add(Map.ReadReverseString(4, false));
 
                 TagInfoCache.Add(new TagInfo());
 
@@ -217,7 +215,7 @@ namespace H2.Sections
                 else if (ft == typeof(ulong))
                     fi.SetValue(Block, map.ReadUInt64());
                 else if (ft == typeof(DataTypes.String))
-                    fi.SetValue(Block, map.ReadFixedLengthString(((DataTypes.String)fi.GetValue(Block)).Length));
+                    fi.SetValue(Block, map.ReadFixedLengthString(((DataTypes.String)fi.GetValue(Block)).Length, false));
                 else if (ft == typeof(DataTypes.Bitmask))
                 {
                     DataTypes.Bitmask mask = (DataTypes.Bitmask)fi.GetValue(Block);
@@ -300,7 +298,7 @@ namespace H2.Sections
 
                     long Position = Map.Position;
 
-                    Map.Position = Map.Header.FileTableIndexOffset + (i * 12);
+                    Map.Position = Map.TagInfoIndexOffset + (i * 16) + 4;
 
                     Map.Write(TagInfoCache[i].ID);
                     Map.Write(TagInfoCache[i].RawMetaOffset);
@@ -316,7 +314,7 @@ namespace H2.Sections
 
                             long Position = Map.Position;
 
-                            Map.Position = Map.Header.FileTableIndexOffset + (x * 12);
+                            Map.Position = Map.TagInfoIndexOffset + (x * 16) + 4;
 
                             Map.Write(TagInfoCache[x].ID);
                             Map.Write(TagInfoCache[x].RawMetaOffset);
