@@ -116,6 +116,12 @@ namespace H2
             //  The file table contains the path information about a tag.
             Tags = new Sections.Tags(this);
 
+            Status = "Loading Sbsp...";
+            Application.DoEvents();
+            //  Create the structure BSPs.
+            //  Sets the sbsp and lightmap tags' offsets and sizes from the scenario's records.
+            Sbsp = new Sections.Sbsp(this);
+
             // Done
             Status = "Ready.";
         }

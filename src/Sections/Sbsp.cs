@@ -10,6 +10,8 @@ namespace H2.Sections
         internal Sbsp(MapStream map)
         {
             Map = map;
+            // LightMap reads Map.Sbsp.SbspInfoCache while the cache is being built.
+            Map.Sbsp = this;
             CreateCache();
         }
 

@@ -92,7 +92,7 @@ namespace H2.Sections
 			if (st == SearchType.Index)
 			{
                 Map.Status = "Loading Tag " + ClassCache[i] + " - " + PathCache[i];
-				Type TagType = TagStructureTypeDic[ClassCache[i]];
+				TagStructureTypeDic.TryGetValue(ClassCache[i], out Type TagType);
 				if (TagType == null) return null;
 
 				int magic;
@@ -110,7 +110,7 @@ namespace H2.Sections
 					if (TagInfoCache[x].ID == i)
 					{
                         Map.Status = "Loading Tag " + ClassCache[x] + " - " + PathCache[x];
-						Type TagType = TagStructureTypeDic[ClassCache[x]];
+						TagStructureTypeDic.TryGetValue(ClassCache[x], out Type TagType);
 						if (TagType == null) return null;
 
 						int magic;
@@ -130,7 +130,7 @@ namespace H2.Sections
 		public Object LoadTag(String Class, String Path)
 		{
             Map.Status = "Loading Tag " + Class + " - " + Path;
-			Type TagType = TagStructureTypeDic[Class];
+			TagStructureTypeDic.TryGetValue(Class, out Type TagType);
 			if (TagType == null) return null;
 
 			int magic;

@@ -30,7 +30,7 @@ namespace H2.Tests
             for (int i = 0; i < Builder.Tags.Count; i++)
                 Assert.Equal(Builder.Tags[i].Path, map.Tags.GetTagPath(i, Sections.Tags.SearchType.Index));
 
-            string[] steps = { "Loading Header...", "Loading StringIDs...", "Loading Index...", "Loading File Table...", "Ready." };
+            string[] steps = { "Loading Header...", "Loading StringIDs...", "Loading Index...", "Loading File Table...", "Loading Sbsp...", "Ready." };
             Assert.Equal(steps.Length, status.Count);
             for (int i = 0; i < steps.Length; i++)
                 Assert.Matches(@"^\d{1,2}:\d{1,2}:\d{1,2} - " + System.Text.RegularExpressions.Regex.Escape(steps[i]) + "$", status[i]);
