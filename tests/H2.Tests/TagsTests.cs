@@ -65,5 +65,85 @@ namespace H2.Tests
             Assert.Equal(scnr + 0x100, map.Sbsp.BSPTransReflx);
             map.Close();
         }
+
+        // Job 3: find tags
+        [Fact]
+        public void TagsAreFoundByClassAndPathByIndexAndByID()
+        {
+            Builder.Tags.Add(new MapBuilder.Tag { Class = "bipd", Path = "objects/characters/elite/elite", Meta = new byte[8] });
+            MapStream map = new MapStream(Builder.Write(), null);
+            MapBuilder.Tag bipd = Builder["bipd"], elite = Builder.Tags[5];
+
+            Assert.Equal(6, map.Tags.Count);
+            Assert.Equal(bipd.ID, map.Tags["bipd", bipd.Path].ID);
+            Assert.Equal(bipd.Offset, map.Tags["bipd", bipd.Path].Offset);
+            Assert.Equal(bipd.Meta.Length, map.Tags["bipd", bipd.Path].Size);
+            Assert.Null(map.Tags["weap", bipd.Path]);
+            Assert.Same(map.Tags[3, Tags.SearchType.Index], map.Tags[bipd.ID, Tags.SearchType.ID]);
+            Assert.Null(map.Tags[0x7FFF, Tags.SearchType.ID]);
+            Assert.Equal(elite.Path, map.Tags.GetTagPath(elite.ID, Tags.SearchType.ID));
+            Assert.Equal("", map.Tags.GetTagPath(0x7FFF, Tags.SearchType.ID));
+            Assert.Equal(new[] { bipd.ID, elite.ID }, Array.ConvertAll(map.Tags.GetTagInfoArrayOfClass("bipd"), t => t.ID));
+            Assert.Equal(new[] { bipd.Path, elite.Path }, map.Tags.GetStringArrayOfClass("bipd"));
+            Assert.Empty(map.Tags.GetStringArrayOfClass("vehi"));
+            Assert.True(map.Tags.Contains(elite.Path, "bipd"));
+            Assert.False(map.Tags.Contains(elite.Path, "weap"));
+
+            map.MoveToTag("bipd", elite.Path);
+            Assert.Equal(elite.Offset, map.Position);
+            map.MoveToTag(Builder["weap"].ID, Tags.SearchType.ID);
+            Assert.Equal(Builder["weap"].Offset, map.Position);
+            map.Close();
+        }
+
+        // Job 4: rename a tag
+        [Fact]
+        public void RenamedPathsKeepTheirLengthAndTheOtherTagsKeepTheirs()
+        {
+            string path = Builder.Write();
+            MapStream map = new MapStream(path, null);
+            map.Tags.RenameTag(3, Tags.SearchType.Index, "objects/mc");
+            map.Tags.RenameTag(Builder["sbsp"].ID, Tags.SearchType.ID, "scenarios/solo/other/other_bsp_that_is_longer");
+            map.Position = 77;
+            map.Tags.RenameTag(4, Tags.SearchType.Index, "objects/weapons/rifle/rifle");
+            Assert.Equal(77, map.Position);
+            map.Close();
+
+            map = new MapStream(path, null);
+            Assert.Equal("objects/mc".PadRight(Builder.Tags[3].Path.Length), map.Tags.GetTagPath(3, Tags.SearchType.Index));
+            Assert.Equal("scenarios/solo/other/other_b", map.Tags.GetTagPath(1, Tags.SearchType.Index));
+            foreach (int i in new[] { 0, 2, 4 })
+                Assert.Equal(Builder.Tags[i].Path, map.Tags.GetTagPath(i, Tags.SearchType.Index));
+            map.Close();
+        }
+
+        // Job 5: replace a tag's info
+        [Fact]
+        public void AReplacedTagInfoIsWrittenIntoThatTagsRecord()
+        {
+            string path = Builder.Write();
+            MapStream map = new MapStream(path, null);
+            TagInfo bipd = new TagInfo { ID = 0x1234, Size = 40 };
+            bipd.ChangeOffset(Builder["weap"].Offset, MapBuilder.SecondaryMagic);
+            TagInfo weap = new TagInfo { ID = 0x5678, Size = 24 };
+            weap.ChangeOffset(Builder["bipd"].Offset + 8, MapBuilder.SecondaryMagic);
+            map.Position = 77;
+            map.Tags[3, Tags.SearchType.Index] = bipd;
+            map.Tags[Builder["weap"].ID, Tags.SearchType.ID] = weap;
+            Assert.Equal(77, map.Position);
+            Assert.Same(weap, map.Tags[4, Tags.SearchType.Index]);
+            map.Close();
+
+            map = new MapStream(path, null);
+            foreach (TagInfo expected in new[] { bipd, weap })
+            {
+                TagInfo read = map.Tags[expected.ID, Tags.SearchType.ID];
+                Assert.Equal(expected.Offset, read.Offset);
+                Assert.Equal(expected.Size, read.Size);
+            }
+            Assert.Equal("bipd", map.ReadReverseStringAt(Builder.TagInfoOffset + 3 * 16, 4, false, true));
+            Assert.Equal(Builder.Tags[2].ID, map.Tags[2, Tags.SearchType.Index].ID);
+            map.Close();
+        }
     }
 }
