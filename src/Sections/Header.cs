@@ -8,7 +8,6 @@ namespace H2.Sections
     public class Header
     {
         // Variables
-        private MapStream Map;
         private string __internalName;
         private int __stringIDs128Offset;
         private int __stringIDCount;
@@ -68,17 +67,15 @@ namespace H2.Sections
         /// </summary>
         internal Header(MapStream map)
         {
-            Map = map;
-
-            Map.IndexOffset = Map.ReadInt32At(0x10, true);
-            Map.MetaStart = Map.IndexOffset + Map.ReadInt32At(0x14, true);
-            __stringIDs128Offset = Map.ReadInt32At(0x160, true);
-            __stringIDCount = Map.ReadInt32At(0x164, true);
-            __internalName = Map.ReadStringAt(0x198, 32, true, true);
-            __fileTableCount = Map.ReadInt32At(0x2C0, true);
-            Map.FileTableOffset = Map.ReadInt32At(0x2C4, true);
-            __fileTableSize = Map.ReadInt32At(0x2C8, true);
-            __checksum = Map.ReadInt32At(0x2D0, true);
+            map.IndexOffset = map.ReadInt32At(0x10, true);
+            map.MetaStart = map.IndexOffset + map.ReadInt32At(0x14, true);
+            __stringIDs128Offset = map.ReadInt32At(0x160, true);
+            __stringIDCount = map.ReadInt32At(0x164, true);
+            __internalName = map.ReadStringAt(0x198, 32, true, true);
+            __fileTableCount = map.ReadInt32At(0x2C0, true);
+            map.FileTableOffset = map.ReadInt32At(0x2C4, true);
+            __fileTableSize = map.ReadInt32At(0x2C8, true);
+            __checksum = map.ReadInt32At(0x2D0, true);
         }
     }
 }
