@@ -84,46 +84,55 @@ namespace H2
             //  Init BinaryWriter to write primitive datatypes to stream
             bw = new BinaryWriter(this.mapStream);
 
-            //  Parse map file information
-            Status = "Loading Header...";
-            // DoEvents lets the window repaint the new status between sections. It also runs any
-            // queued UI events, which can reach this object while later sections are still null.
-            Application.DoEvents();
-            //  Create the map header.
-            //  Contains basic information about the map such as
-            //  scenario name, map build date, map size, ect.
-            Header = new Sections.Header(this);
+            // A section that fails to parse leaves no open handle on the file.
+            try
+            {
+                //  Parse map file information
+                Status = "Loading Header...";
+                // DoEvents lets the window repaint the new status between sections. It also runs any
+                // queued UI events, which can reach this object while later sections are still null.
+                Application.DoEvents();
+                //  Create the map header.
+                //  Contains basic information about the map such as
+                //  scenario name, map build date, map size, ect.
+                Header = new Sections.Header(this);
 
-            // The StringID read and write methods index into this table, so it must exist before
-            // any StringID is read or written.
-            Status = "Loading StringIDs...";
-            Application.DoEvents();
-            //  Create the string id table.
-            //  String IDs are used to identify a piece of string data
-            //  that changes size.  ( since all datablocks must be a fixed length )
-            StringIDs = new Sections.StringIDs(this);
+                // The StringID read and write methods index into this table, so it must exist before
+                // any StringID is read or written.
+                Status = "Loading StringIDs...";
+                Application.DoEvents();
+                //  Create the string id table.
+                //  String IDs are used to identify a piece of string data
+                //  that changes size.  ( since all datablocks must be a fixed length )
+                StringIDs = new Sections.StringIDs(this);
 
-            Status = "Loading Index...";
-            Application.DoEvents();
-            //  Create the map index.
-            //  The index contains information about where a tags data is located,
-            //  length of tag, memory address, ect.
-            Index = new Sections.Index(this);
+                Status = "Loading Index...";
+                Application.DoEvents();
+                //  Create the map index.
+                //  The index contains information about where a tags data is located,
+                //  length of tag, memory address, ect.
+                Index = new Sections.Index(this);
 
-            Status = "Loading File Table...";
-            Application.DoEvents();
-            //  Create the file table.
-            //  The file table contains the path information about a tag.
-            Tags = new Sections.Tags(this);
+                Status = "Loading File Table...";
+                Application.DoEvents();
+                //  Create the file table.
+                //  The file table contains the path information about a tag.
+                Tags = new Sections.Tags(this);
 
-            Status = "Loading Sbsp...";
-            Application.DoEvents();
-            //  Create the structure BSPs.
-            //  Sets the sbsp and lightmap tags' offsets and sizes from the scenario's records.
-            Sbsp = new Sections.Sbsp(this);
+                Status = "Loading Sbsp...";
+                Application.DoEvents();
+                //  Create the structure BSPs.
+                //  Sets the sbsp and lightmap tags' offsets and sizes from the scenario's records.
+                Sbsp = new Sections.Sbsp(this);
 
-            // Done
-            Status = "Ready.";
+                // Done
+                Status = "Ready.";
+            }
+            catch
+            {
+                this.mapStream.Close();
+                throw;
+            }
         }
 
         internal string Status
@@ -1420,7 +1429,7 @@ namespace H2
 
         public void Write(Dependancy Dependancy) {
             // Write the string class name.
-            WriteReverseString(Dependancy.ClassString.Replace(Encoding.ASCII.GetChars(new byte[1] { 255 })[0], '\0'));
+            WriteReverseString(Dependancy.ClassString.Replace((char)255, '\0'));
             // The int32 ID follows the class bytes, matching the 8-byte layout ReadDependancy
             // expects.
             bw.Write(Dependancy.ID);
@@ -1430,7 +1439,7 @@ namespace H2
         {
             long position = Position;            
             // Write the string class name.
-            WriteReverseString(Dependancy.ClassString.Replace(Encoding.ASCII.GetChars(new byte[1] { 255 })[0], '\0'));
+            WriteReverseString(Dependancy.ClassString.Replace((char)255, '\0'));
             bw.Write(Dependancy.ID);
             //  Sets the position back to its original spot
             if (RetainCurrentPosition) Position = position;
@@ -1723,7 +1732,7 @@ namespace H2
             long position = Position;
             Position = Offset;
 
-            WriteReverseString(Dependancy.ClassString.Replace(Encoding.ASCII.GetChars(new byte[1] { 255 })[0], '\0'));
+            WriteReverseString(Dependancy.ClassString.Replace((char)255, '\0'));
             bw.Write(Dependancy.ID);
 
             if (RetainCurrentPosition) Position = position;

@@ -140,7 +140,9 @@ namespace H2.Sections
 			else
 				magic = Map.SecondaryMagic;
 
-			return BlockFromStream(Map, this[Class, Path].Offset, TagType, magic, true);
+			TagInfo Info = this[Class, Path];
+			if (Info == null) return null;
+			return BlockFromStream(Map, Info.Offset, TagType, magic, true);
 		}
 
         internal static Object BlockFromStream(MapStream map, int Offset, Type t, int magic, Boolean retaincurrentposition)

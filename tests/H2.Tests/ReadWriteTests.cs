@@ -57,6 +57,15 @@ namespace H2.Tests
             RoundTrip(8, new Dependancy { Class = "dpib".ToCharArray(), ID = 42 }, v => v.ClassString + ":" + v.ID,
                 v => Map.Write(v), (v, k) => Map.Write(v, k), (o, v, k) => Map.WriteAt(o, v, k),
                 () => Map.ReadDependancy(), k => Map.ReadDependancy(k), (o, k) => Map.ReadDependancyAt(o, k));
+            // A null reference, all 0xFF, is written back with a null class by each form.
+            foreach (Action<Dependancy> write in new Action<Dependancy>[] { v => Map.Write(v), v => Map.Write(v, false), v => Map.WriteAt(At, v, false) })
+            {
+                Map.WriteAt(At, Enumerable.Repeat((byte)0xFF, 8).ToArray(), false);
+                Dependancy none = Map.ReadDependancyAt(At, false);
+                Map.Position = At;
+                write(none);
+                Assert.Equal("00-00-00-00-FF-FF-FF-FF", BitConverter.ToString(Map.ReadBytesAt(At, 8, false)));
+            }
             RoundTrip(4, new StringID("walk"), v => v.ToString(), v => Map.Write(v), (v, k) => Map.Write(v, k), (o, v, k) => Map.WriteAt(o, v, k),
                 () => Map.ReadStringID(), k => Map.ReadStringID(k), (o, k) => Map.ReadStringIDAt(o, k));
             RoundTrip(32, new String(Length.Short, "rifle".ToCharArray()), v => new string(v.ToCharArray()),
